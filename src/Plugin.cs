@@ -56,7 +56,7 @@ internal static partial class HostConfig
 
     internal static bool FromHost => overriding && heardFromHost;
 
-    internal static void Init(BasePlugin plugin, string guid, string[] personalKeys, Dictionary<string, string> offWithoutHost, System.Func<bool> isActive = null)
+    internal static void Init(BasePlugin plugin, string guid, string[] personalKeys = null, Dictionary<string, string> offWithoutHost = null, System.Func<bool> isActive = null)
     {
         cfg = plugin.Config;
         messageName = guid + ".HostConfig";
@@ -123,7 +123,7 @@ internal static partial class HostConfig
         foreach (var kv in cfg)
             if (!IsPersonal(kv.Key))
                 lines.Add(kv.Key.Section + "\x1F" + kv.Key.Key + "\x1F" + kv.Value.GetSerializedValue());
-        lines.Add("@version\x1f" + Plugin.PluginVersion);
+        lines.Add("@version\x1f" + Plugin.Version);
 
         var text = string.Join("\x1E", lines);
 
@@ -136,6 +136,28 @@ internal static partial class HostConfig
         if (text == lastSent) return;
         lastSent = text;
         Plugin.Log.LogInfo("Sending this game's settings to all players.");
+    }
+
+    // A client listens for the host's settings once per manager, and says so
+    // when a host that doesn't answer some seconds after joining has no mod.
+    private static void ClientTick(NetworkManager nm)
+    {
+        if (registeredOn != nm.Pointer && nm.CustomMessagingManager != null)
+        {
+            handler = OnReceived;
+            nm.CustomMessagingManager.RegisterNamedMessageHandler(messageName, handler);
+            registeredOn = nm.Pointer;
+            joinedAt = Time.unscaledTime;
+            warnedMissing = false;
+        }
+        if (heardFromHost || warnedMissing || Time.unscaledTime < joinedAt + 10f) return;
+        warnedMissing = true;
+
+        var why = new List<string>();
+        foreach (var kv in whenHostLacksMod)
+            why.Add($"{kv.Key}: {kv.Value}");
+        Plugin.Log.LogWarning($"The host doesn't seem to have {Plugin.Guid}: this game keeps your own settings." +
+                              (why.Count > 0 ? " " + string.Join(" ", why) : ""));
     }
 
     private static void OnReceived(ulong sender, FastBufferReader reader)
@@ -174,13 +196,13 @@ internal static partial class HostConfig
         {
             if (v == null)
             {
-                Plugin.Log.LogWarning($"The host has an older {Plugin.Id} (before 0.9.14) than yours ({Plugin.PluginVersion}): where things spawn follows the host's copy. Ask them to update.");
+                Plugin.Log.LogWarning($"The host has an older {Plugin.Guid} (before 0.9.14) than yours ({Plugin.Version}): where things spawn follows the host's copy. Ask them to update.");
                 return;
             }
-            if (Version.TryParse(v, out var host) && Version.TryParse(Plugin.PluginVersion, out var mine) && host < mine)
-                Plugin.Log.LogWarning($"The host has {Plugin.Id} {v}, older than yours ({Plugin.PluginVersion}): where things spawn follows the host's copy. Ask them to update.");
+            if (Version.TryParse(v, out var host) && Version.TryParse(Plugin.Version, out var mine) && host < mine)
+                Plugin.Log.LogWarning($"The host has {Plugin.Guid} {v}, older than yours ({Plugin.Version}): where things spawn follows the host's copy. Ask them to update.");
             else
-                Plugin.Log.LogInfo($"The host has {Plugin.Id} {v}.");
+                Plugin.Log.LogInfo($"The host has {Plugin.Guid} {v}.");
         }
         catch { }
     }

@@ -39,6 +39,40 @@ internal static class Sync
 
     internal static float Scale => Mathf.Clamp(hostScale ?? Plugin.Scale.Value, 1.0f, Plugin.MaxScale);
 
+    // Per frame (Runner): the server sends its map size every couple of
+    // seconds, a client listens for it, and offline each player's own applies.
+    internal static void Tick()
+    {
+        try
+        {
+            var nm = NetworkManager.Singleton;
+            if (nm == null || !nm.IsListening)
+            {
+                hostEnabled = null;
+                hostScale = null;
+                registeredOn = IntPtr.Zero;
+                return;
+            }
+            if (nm.CustomMessagingManager == null) return;
+            if (nm.IsServer)
+            {
+                if (Time.unscaledTime < nextSend) return;
+                nextSend = Time.unscaledTime + 2f;
+                var text = string.Format(CultureInfo.InvariantCulture, "Enabled={0};Scale={1}", Plugin.Enabled.Value, Plugin.Scale.Value);
+                using var writer = new FastBufferWriter(text.Length * 2 + 64, Unity.Collections.Allocator.Temp);
+                writer.WriteValueSafe(text);
+                nm.CustomMessagingManager.SendNamedMessageToAll(MessageName, writer, NetworkDelivery.ReliableSequenced);
+            }
+            else if (registeredOn != nm.Pointer)
+            {
+                handler = OnReceived;
+                nm.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, handler);
+                registeredOn = nm.Pointer;
+            }
+        }
+        catch (Exception e) { Plugin.Log.LogError($"Settings sync: {e.Message}"); }
+    }
+
     private static void OnReceived(ulong sender, FastBufferReader reader)
     {
         try

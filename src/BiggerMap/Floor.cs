@@ -49,6 +49,9 @@ internal static partial class Floor
     private static nint nativePath;
     private static bool pathBroken;
 
+    /// <summary>Whether the grown arena is in effect: a scale above 1 and the wall built.</summary>
+    private static bool Active() => Sync.AppliedScale > 1.01f && Wall.Built;
+
     /// <summary>
     /// Keeps the spawns on the floor.
     /// </summary>
