@@ -201,6 +201,17 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => children[index];
 
+        // The descendant at a path of names ("a/b").
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                t = t?.children.FirstOrDefault(c => c.name == part);
+            }
+            return t;
+        }
+
         public Vector3 position
         {
             get => parent == null ? localPosition : parent.TransformPoint(localPosition);
