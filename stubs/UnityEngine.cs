@@ -344,7 +344,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            hitInfo = new RaycastHit { point = ray.origin + ray.direction * near, distance = near };
+            hitInfo = new RaycastHit { point = ray.origin + ray.direction * near };
             return true;
         }
 

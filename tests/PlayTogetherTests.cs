@@ -12,14 +12,7 @@ public class PlayTogetherTests : GameTest
     [Fact]
     public void A_client_waits_for_the_hosts_map_size_and_lays_out_at_it()
     {
-        Network.StartHost();
-        Plugin.Scale.Value = 1.2f;
-        Frames(1, 2f);
-        Network.Shutdown();
-        Frames(1);
-        Plugin.Scale.Value = 1.6f; // this player's own
-
-        Network.StartClient();
+        HostThenJoin(() => Plugin.Scale.Value = 1.2f, () => Plugin.Scale.Value = 1.6f);
         var world = SmallArena.Build();
         world.ActivateCorrectVariant();
         var rock = world.GetActiveVariant().transform.Find("Border/Rock (0)");
@@ -38,14 +31,7 @@ public class PlayTogetherTests : GameTest
     [Fact]
     public void A_client_follows_the_hosts_settings_and_gets_its_own_back_on_leaving()
     {
-        Network.StartHost();
-        Plugin.MaxGrassCopies.Value = 0;
-        Frames(1, 2f);
-        Network.Shutdown();
-        Frames(1);
-        Plugin.MaxGrassCopies.Value = 3; // this player's own
-
-        Network.StartClient();
+        HostThenJoin(() => Plugin.MaxGrassCopies.Value = 0, () => Plugin.MaxGrassCopies.Value = 3);
         Frames(2);
         Assert.Equal(0, Plugin.MaxGrassCopies.Value);
         Assert.Contains("MaxGrassCopies = 3", File.ReadAllText(ConfigFile));
@@ -77,6 +63,18 @@ public class PlayTogetherTests : GameTest
         Frames(1);
         Frames(1, 11f);
         Assert.Contains("The host doesn't seem to have minetro.BiggerMap", Log);
+    }
+
+    // Hosts a game with the host's settings, leaves it, and joins one with this player's own.
+    private static void HostThenJoin(System.Action host, System.Action own)
+    {
+        Network.StartHost();
+        host();
+        Frames(1, 2f);
+        Network.Shutdown();
+        Frames(1);
+        own();
+        Network.StartClient();
     }
 
     private static void SendAsHost(string text)
