@@ -15,8 +15,7 @@ public class ArenaTests : GameTest
         var spawner = new GameObject("Spawner").AddComponent<EnemySpawner>();
 
         var past = spawner.SpawnEnemy(new Vector3(90f, 0f, 0f)).transform.position;
-        Assert.InRange(past.x, 45f, 56f);
-        Assert.Equal(0f, past.y);
+        Near(new Vector3(52.94f, 0f, 0f), past); // 3 inside the wall's corner at 56, straight toward the centre
         var fromRock = spawner.SpawnEnemy(BoulderTop).transform.position;
         Assert.Equal(0f, fromRock.y);
         Assert.True(Mathf.Max(Mathf.Abs(fromRock.x - 30f), Mathf.Abs(fromRock.z)) > 1.99f, $"under the boulder: {fromRock}");
