@@ -81,8 +81,6 @@ namespace UnityEngine
             Attach(transform);
         }
 
-        public GameObject() : this("New Game Object") { }
-
         public Transform transform { get; private set; }
 
         public int layer { get; set; }
