@@ -318,7 +318,7 @@ internal static class MapScaler
     }
 
     /// <summary>How far from the root's point a transform is, measured horizontally.</summary>
-    private static float Radius(Transform root, Transform t)
+    internal static float Radius(Transform root, Transform t)
     {
         var p = root.InverseTransformPoint(t.position);
         return new Vector2(p.x, p.z).magnitude;
@@ -348,7 +348,7 @@ internal static class MapScaler
     }
 
     /// <summary>Radius of a transform's own geometry: its biggest horizontal renderer extent.</summary>
-    private static float Extent(Transform t)
+    internal static float Extent(Transform t)
     {
         float r = 0f;
         foreach (var rend in t.GetComponentsInChildren<Renderer>(true))

@@ -22,7 +22,7 @@ internal static class Wall
     /// <summary>The ring's pieces, the outermost ring offered.</summary>
     private static List<Transform> pieces;
 
-    /// <summary>Average distance of those pieces from the centre.</summary>
+    /// <summary>Average distance of those pieces from the centre (MapScaler.Radius).</summary>
     private static float ringRadius;
 
     /// <summary>The wall's outline around the centre, counter-clockwise, in (x, z).</summary>
@@ -56,12 +56,10 @@ internal static class Wall
     /// <summary>A container whose spread pieces form a border ring; the outermost one is kept.</summary>
     internal static void Offer(Transform root, Transform container, List<Transform> ring)
     {
-        var centre = root.position;
         float sum = 0f;
         foreach (var t in ring)
         {
-            var p = t.position - centre;
-            sum += new Vector2(p.x, p.z).magnitude;
+            sum += MapScaler.Radius(root, t);
         }
         float radius = sum / ring.Count;
         if (pieces != null && radius <= ringRadius)
@@ -70,7 +68,7 @@ internal static class Wall
         }
         pieces = new List<Transform>(ring);
         ringRadius = radius;
-        Centre = centre;
+        Centre = root.position;
     }
 
     /// <summary>The layer of the kept ring's pieces, -1 when none was offered.</summary>
@@ -196,18 +194,13 @@ internal static class Wall
         return hull;
     }
 
-    /// <summary>Half the horizontal size of a piece's geometry.</summary>
+    /// <summary>Half the horizontal size of a piece: its renderers (MapScaler.Extent) or its colliders.</summary>
     private static float Extent(Transform t)
     {
-        float r = 0f;
+        float r = MapScaler.Extent(t);
         foreach (var c in t.GetComponentsInChildren<Collider>(true))
         {
             var e = c.bounds.extents;
-            r = Mathf.Max(r, Mathf.Max(e.x, e.z));
-        }
-        foreach (var rend in t.GetComponentsInChildren<Renderer>(true))
-        {
-            var e = rend.bounds.extents;
             r = Mathf.Max(r, Mathf.Max(e.x, e.z));
         }
         return r;
