@@ -71,10 +71,11 @@ internal static class Wall
         Centre = root.position;
     }
 
-    /// <summary>The layer of the kept ring's pieces, -1 when none was offered.</summary>
+    /// <summary>The layer of the kept ring's pieces, -1 when none was offered or none is left.</summary>
     internal static int BorderLayer()
     {
-        return pieces == null ? -1 : pieces[0].gameObject.layer;
+        var first = pieces?.Find(t => t != null);
+        return first == null ? -1 : first.gameObject.layer;
     }
 
     /// <summary>Solid boxes along the ring's outline, under the variant.</summary>
@@ -177,7 +178,7 @@ internal static class Wall
     {
         points.Sort((u, v) => u.x != v.x ? u.x.CompareTo(v.x) : u.y.CompareTo(v.y));
         var hull = new List<Vector2>();
-        for (int pass = 0; pass < 2; pass++)
+        for (int pass = 0; pass < 2 && points.Count > 0; pass++)
         {
             int start = hull.Count;
             foreach (var p in points)

@@ -166,7 +166,14 @@ namespace UnityEngine
 
     public class Component : Object
     {
-        public GameObject gameObject { get; internal set; }
+        private GameObject owner;
+
+        // Like the engine, a destroyed component can't be used.
+        public GameObject gameObject
+        {
+            get => WasCollected ? throw new NullReferenceException("The object was destroyed.") : owner;
+            internal set => owner = value;
+        }
 
         public Transform transform => gameObject.transform;
 

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Cinemachine;
 using Example;
@@ -92,7 +93,8 @@ public class MapTests : GameTest
     [Fact]
     public void The_edge_wall_stands_just_inside_the_moved_ring()
     {
-        var wall = Grown().Find("BiggerMap_Wall");
+        var variant = Grown();
+        var wall = variant.Find("BiggerMap_Wall");
 
         Assert.Equal(16, wall.childCount);
         for (int i = 0; i < wall.childCount; i++)
@@ -104,6 +106,24 @@ public class MapTests : GameTest
             Assert.NotNull(piece.GetComponent<BoxCollider>());
         }
         Assert.Contains("Built the edge wall: 16 pieces", Log);
+
+        // A ring whose first piece is gone still gets its wall from the others.
+        var border = variant.Find("Border");
+        var ring = new List<Transform>();
+        for (int i = 0; i < border.childCount; i++)
+        {
+            ring.Add(border.GetChild(i));
+        }
+        Wall.Reset();
+        Wall.Offer(variant, border, ring);
+        Object.Destroy(ring[0].gameObject);
+        Wall.Build(variant);
+        Assert.True(Wall.Built);
+        Wall.Reset();
+        Wall.Offer(variant, border, ring);
+        ring.FindAll(t => t != null).ForEach(t => Object.Destroy(t.gameObject));   // and with none left, none
+        Wall.Build(variant);
+        Assert.False(Wall.Built);
     }
 
     [Fact]
