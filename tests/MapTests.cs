@@ -120,8 +120,9 @@ public class MapTests : GameTest
         Wall.Build(variant);
         Assert.True(Wall.Built);
         Wall.Reset();
-        Wall.Offer(variant, border, ring);
-        ring.FindAll(t => t != null).ForEach(t => Object.Destroy(t.gameObject));   // and with none left, none
+        var left = ring.FindAll(t => t != null);
+        Wall.Offer(variant, border, left);
+        left.ForEach(t => Object.Destroy(t.gameObject));   // and with none left, none
         Wall.Build(variant);
         Assert.False(Wall.Built);
     }
