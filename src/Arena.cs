@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 using UnityEngine;
 
 namespace BiggerMap

@@ -1,13 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
-using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.InteropTypes.Fields;
 using UnityEngine;
-using UnityEngine.AI;
-using UnityEngine.Rendering;
 
 namespace BiggerMap
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
@@ -42,7 +41,6 @@ internal static partial class Floor
     private static Vector3 middle;
     private static bool haveMiddle;
 
-    private static nint stamp;
     private static int moved;
     private static float nextReport;
 

@@ -65,12 +65,6 @@ namespace BepInEx.Unity.IL2CPP
     }
 }
 
-namespace BepInEx.Unity.IL2CPP.Utils
-{
-    // Coroutine helpers for injected behaviours; nothing here starts a coroutine.
-    public static class MonoBehaviourExtensions { }
-}
-
 namespace BepInEx.Logging
 {
     public class ManualLogSource

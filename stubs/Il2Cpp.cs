@@ -38,18 +38,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     }
 }
 
-namespace Il2CppInterop.Runtime.InteropTypes.Fields
-{
-    // A field of an injected class that holds a game object; nothing here uses one.
-    public class Il2CppReferenceField<T> { }
-}
-
-namespace Il2CppInterop.Runtime.Injection
-{
-    // Registers managed classes with the IL2CPP runtime; plain managed classes need no registering.
-    public static class ClassInjector { }
-}
-
 namespace Il2CppSystem
 {
     public class Type
