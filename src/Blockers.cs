@@ -27,8 +27,8 @@ namespace BiggerMap
                 try
                 {
                     if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
-                    string rk = r.GetIl2CppType().Name;
-                    if (rk == "ParticleSystemRenderer" || rk == "LineRenderer" || rk == "TrailRenderer" || rk == "SpriteRenderer") continue;
+                    string type = r.GetIl2CppType().Name;
+                    if (type == "ParticleSystemRenderer" || type == "LineRenderer" || type == "TrailRenderer" || type == "SpriteRenderer") continue;
                     Bounds b = r.bounds;
                     if (b.size.y < 0.3f) continue;
                     int idx = boxes.Count;

@@ -381,14 +381,14 @@ internal static partial class Floor
             }
 
         // And otherwise walked toward the centre of the wall in steps of two.
-        var hullDown = Wall.Centre - floor;
-        hullDown.y = 0f;
-        float hullDistance = hullDown.magnitude;
-        if (hullDistance > 0.1f)
+        var toCentre = Wall.Centre - floor;
+        toCentre.y = 0f;
+        float centreDistance = toCentre.magnitude;
+        if (centreDistance > 0.1f)
         {
-            var hullDownward = hullDown / hullDistance;
-            for (var along = 2f; along < hullDistance; along += 2f)
-                if (OnFloor(floor + hullDownward * along, out onFloor))
+            var inward = toCentre / centreDistance;
+            for (var along = 2f; along < centreDistance; along += 2f)
+                if (OnFloor(floor + inward * along, out onFloor))
                     return onFloor;
         }
 

@@ -265,7 +265,7 @@ internal static partial class HostConfig
 }
 
 // Lives on the plugin's own host object (see HostConfig.Init's AddComponent).
-// A plain IL2CPP MonoBehaviour is what reliably gets an Update driven on this-game's runtime; HostConfig's static methods are the logic
+// A plain IL2CPP MonoBehaviour is what reliably gets an Update driven on this game's runtime; HostConfig's static methods are the logic
 // this class just hooks onto that clock.
 public class HostConfigRunner : MonoBehaviour
 {

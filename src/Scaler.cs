@@ -47,13 +47,13 @@ internal static class MapScaler
         }
     }
 
-    internal static void Apply(WorldVariantManager __instance)
+    internal static void Apply(WorldVariantManager manager)
     {
         try
         {
             float k = Sync.Scale;
 
-            GameObject variant = __instance.GetActiveVariant();
+            GameObject variant = manager.GetActiveVariant();
             if (variant == null)
             {
                 Plugin.Log.LogWarning("No active map layout found.");
@@ -71,7 +71,7 @@ internal static class MapScaler
             // Collect before Spread: spreading replaces the batched meshes we
             // need to borrow from, and collecting after finds only the
             // placeholders.
-            CollectDonors(__instance.transform);
+            CollectDonors(manager.transform);
             Wall.Reset();
             int moved = Spread(variant.transform, k);
             GridMap.Root = variant.transform;
@@ -94,7 +94,7 @@ internal static class MapScaler
                 {
                     visible.Add(border);
                 }
-                Blockers.Clean(__instance.transform, variant.transform, visible);
+                Blockers.Clean(manager.transform, variant.transform, visible);
             }
             if (Plugin.InvisibleEdge.Value)
             {
@@ -250,7 +250,7 @@ internal static class MapScaler
         {
             return count;
         }
-        var ring = items.FindAll(delegate(Transform t) { return Radius(root, t) / k >= RingMinRadius; });
+        var ring = items.FindAll(t => Radius(root, t) / k >= RingMinRadius);
         bool borderRing = ring.Count >= 8 && ring.Count >= items.Count * 0.7f;
         if (borderRing)
         {
@@ -383,11 +383,11 @@ internal static class MapScaler
         {
             rings = 1;
         }
-        float grass = 360f / leaves.Count;
+        float spacing = 360f / leaves.Count;
         int count = 0;
         for (int r = 1; r <= rings; r++)
         {
-            float angle = grass * r / (rings + 1); // stagger adjacent rings
+            float angle = spacing * r / (rings + 1); // stagger adjacent rings
             foreach (var leaf in leaves)
             {
                 Copy(root, leaf, angle);
@@ -617,27 +617,27 @@ internal static class MapScaler
             UnityEngine.Physics.SyncTransforms();
             // Every surface in the scene, plus any under the variant not
             // already in the list (compared by native pointer).
-            var done = new List<NavMeshSurface>();
+            var surfaces = new List<NavMeshSurface>();
             foreach (var surface in UnityEngine.Object.FindObjectsOfType<NavMeshSurface>())
             {
                 if (surface != null)
                 {
-                    done.Add(surface);
+                    surfaces.Add(surface);
                 }
             }
             foreach (var s in variant.GetComponentsInChildren<NavMeshSurface>(true))
             {
-                if (s != null && !done.Exists(x => x.Pointer == s.Pointer))
+                if (s != null && !surfaces.Exists(x => x.Pointer == s.Pointer))
                 {
-                    done.Add(s);
+                    surfaces.Add(s);
                 }
             }
-            if (done.Count == 0)
+            if (surfaces.Count == 0)
             {
                 Plugin.Log.LogWarning("No navigation surfaces found: enemies may not reach the new outer area.");
                 return;
             }
-            foreach (var surface in done)
+            foreach (var surface in surfaces)
             {
                 var sw = Stopwatch.StartNew();
                 if (Wall.Built)

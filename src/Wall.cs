@@ -28,7 +28,7 @@ internal static class Wall
     /// <summary>The wall's outline around the centre, counter-clockwise, in (x, z).</summary>
     private static List<Vector2> hull;
 
-    private static GameObject built;
+    private static GameObject wall;
 
     internal static bool Built;
 
@@ -41,11 +41,11 @@ internal static class Wall
     /// <summary>Forget the last border and wall, and remove the wall built before.</summary>
     internal static void Reset()
     {
-        if (built != null)
+        if (wall != null)
         {
-            Object.Destroy(built);
+            Object.Destroy(wall);
         }
-        built = null;
+        wall = null;
         Built = false;
         pieces = null;
         hull = null;
@@ -107,8 +107,8 @@ internal static class Wall
             return;
         }
         int layer = BorderLayer();
-        built = new GameObject("BiggerMap_Wall") { layer = layer };
-        built.transform.SetParent(variantRoot, false);
+        wall = new GameObject("BiggerMap_Wall") { layer = layer };
+        wall.transform.SetParent(variantRoot, false);
         Radius = 0f;
         for (int i = 0; i < hull.Count; i++)
         {
@@ -116,7 +116,7 @@ internal static class Wall
             float dx = b.x - a.x, dz = b.y - a.y;
             float length = new Vector2(dx, dz).magnitude;
             var piece = new GameObject("Wall") { layer = layer };
-            piece.transform.SetParent(built.transform, false);
+            piece.transform.SetParent(wall.transform, false);
             piece.transform.position = Centre + new Vector3((a.x + b.x) * 0.5f, Height * 0.5f, (a.y + b.y) * 0.5f);
             piece.transform.rotation = Quaternion.AngleAxis(Mathf.Atan2(dx, dz) * Mathf.Rad2Deg, Vector3.up);
             piece.AddComponent<BoxCollider>().size = new Vector3(Thickness, Height, length + Thickness);
