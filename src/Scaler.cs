@@ -429,9 +429,8 @@ internal static class MapScaler
         var go = UnityEngine.Object.Instantiate(src.gameObject, src.parent);
         go.name = src.name + " (BiggerMap)";
         var t = go.transform;
-        Vector3 up = root.up;
         Vector3 c = root.position;
-        Quaternion rot = Quaternion.AngleAxis(angleDeg, up);
+        Quaternion rot = Quaternion.AngleAxis(angleDeg, root.up);
         t.position = c + rot * (src.position - c);
         t.rotation = rot * src.rotation;
     }
